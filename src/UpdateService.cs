@@ -239,7 +239,7 @@ namespace FO3ZensaTecLauncher
                 stopProcessesCallback();
             }
 
-            string gameDirFull = Path.GetFullPath(gameDir).TrimEnd('\\', '/') + "\\";
+            string gameDirFull = Path.GetFullPath(gameDir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             HashSet<string> preserveSet = BuildPreserveSet(config);
 
             using (ZipArchive archive = ZipFile.OpenRead(zipPath))
@@ -272,7 +272,7 @@ namespace FO3ZensaTecLauncher
                         continue;
 
                     string normalized = entryName.Replace('\\', '/');
-                    string winRelative = normalized.Replace('/', '\\');
+                    string winRelative = normalized.Replace('/', Path.DirectorySeparatorChar);
                     string destPath = Path.GetFullPath(Path.Combine(gameDir, winRelative));
 
                     // Bao ve chong Path Traversal
