@@ -262,7 +262,7 @@ namespace FO3ZensaTecLauncher
                     if (string.IsNullOrEmpty(entryName) || entryName.EndsWith("/"))
                         continue;
 
-                    if (!string.IsNullOrEmpty(wrapperPrefix) && entryName.StartsWith(wrapperPrefix, StringComparison.Ordinal))
+                    if (!string.IsNullOrEmpty(wrapperPrefix) && entryName.StartsWith(wrapperPrefix, StringComparison.OrdinalIgnoreCase))
                     {
                         entryName = entryName.Substring(wrapperPrefix.Length);
                     }
@@ -523,7 +523,8 @@ namespace FO3ZensaTecLauncher
                 + "start \"\" \"" + currentExePath + "\"\r\n"
                 + "del \"%~f0\" >nul 2>&1\r\n";
 
-            File.WriteAllText(batPath, batScript, Encoding.Default);
+            // cmd doc file .bat theo bang ma OEM, khong phai ANSI
+            File.WriteAllText(batPath, batScript, Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
 
             ProcessStartInfo psi = new ProcessStartInfo
             {
