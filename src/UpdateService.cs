@@ -190,8 +190,7 @@ namespace FO3ZensaTecLauncher
                 }
 
                 // Giai nen, bao toan file duoc preserve, ghi de file
-                res = ApplyZipPackage(tempZip, release.version, release.title, config, gameDir, currentExePath, stopProcessesCallback, progressCallback, logCallback);
-                return res;
+                return ApplyZipPackage(tempZip, release.version, release.title, config, gameDir, currentExePath, stopProcessesCallback, progressCallback, logCallback);
             }
             catch (Exception ex)
             {
@@ -271,25 +270,24 @@ namespace FO3ZensaTecLauncher
                     if (string.IsNullOrEmpty(entryName))
                         continue;
 
-                    string normalized = entryName.Replace('\\', '/');
-                    string winRelative = normalized.Replace('/', Path.DirectorySeparatorChar);
+                    string winRelative = entryName.Replace('/', Path.DirectorySeparatorChar);
                     string destPath = Path.GetFullPath(Path.Combine(gameDir, winRelative));
 
                     // Bao ve chong Path Traversal
                     if (!destPath.StartsWith(gameDirFull, StringComparison.OrdinalIgnoreCase))
                     {
                         if (logCallback != null)
-                            logCallback("[BO QUA] Đường dẫn không an toàn: " + normalized, Color.Orange);
+                            logCallback("[BO QUA] Đường dẫn không an toàn: " + entryName, Color.Orange);
                         continue;
                     }
 
                     // BAO TOAN FILE: preserve_files
-                    bool isPreserved = preserveSet.Contains(normalized);
+                    bool isPreserved = preserveSet.Contains(entryName);
                     if (isPreserved && File.Exists(destPath))
                     {
                         res.PreservedCount++;
                         if (logCallback != null)
-                            logCallback("[GIU LAI] Bảo toàn dữ liệu: " + normalized, Color.Gold);
+                            logCallback("[GIU LAI] Bảo toàn dữ liệu: " + entryName, Color.Gold);
                         continue;
                     }
 
@@ -309,7 +307,7 @@ namespace FO3ZensaTecLauncher
                         res.NeedsSelfRestart = true;
                         res.OverwrittenCount++;
                         if (logCallback != null)
-                            logCallback("[SELF-UPDATE] Đã chuẩn bị file Launcher mới: " + normalized, Color.Cyan);
+                            logCallback("[SELF-UPDATE] Đã chuẩn bị file Launcher mới: " + entryName, Color.Cyan);
                     }
                     else
                     {
@@ -321,7 +319,7 @@ namespace FO3ZensaTecLauncher
                     if (progressCallback != null && totalEntries > 0)
                     {
                         int pct = 88 + (int)(((double)currentEntry / totalEntries) * 11.0);
-                        progressCallback(Math.Min(99, pct), string.Format("Đang giải nén ({0}/{1}): {2}", currentEntry, totalEntries, normalized));
+                        progressCallback(Math.Min(99, pct), string.Format("Đang giải nén ({0}/{1}): {2}", currentEntry, totalEntries, entryName));
                     }
                 }
             }
